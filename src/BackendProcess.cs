@@ -71,7 +71,7 @@ internal sealed class BackendProcess
     /// <returns>
     /// Null when the engine could not be found or started while the program kept going without it.
     /// </returns>
-    public static BackendProcess? TryStart(string baseDirectory, ProductLog log)
+    public static BackendProcess? TryStart(string baseDirectory, ProductLog log, IEnumerable<string> arguments)
     {
         try
         {
@@ -109,6 +109,8 @@ internal sealed class BackendProcess
                 StandardOutputEncoding = Encoding.UTF8
             };
             start.ArgumentList.Add(entry);
+            // After the entry script, what the command line left for the engine.
+            foreach (var argument in arguments) start.ArgumentList.Add(argument);
 
             // The program runs from wherever it is installed, so the locations the engine needs
             // are passed to it rather than read from the working directory.

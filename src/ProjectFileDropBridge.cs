@@ -79,7 +79,7 @@ internal static class ProjectFileDropBridge
         {
             DirectN.PWSTR message = default;
             // Only string messages carry a handler name; any other message is ignored.
-            if (args.TryGetWebMessageAsString(ref message).IsError)
+            if (args.TryGetWebMessageAsString(out message).IsError)
             {
                 return;
             }
@@ -100,12 +100,12 @@ internal static class ProjectFileDropBridge
                 DirectN.IUnknown value = default;
                 // Additional objects that are not files are skipped, as are files with an empty
                 // path.
-                if (objects.GetValueAtIndex(index, ref value).IsError || value is not WebView2.ICoreWebView2File file)
+                if (objects.GetValueAtIndex(index, out value).IsError || value is not WebView2.ICoreWebView2File file)
                 {
                     continue;
                 }
                 DirectN.PWSTR at = default;
-                if (!file.get_Path(ref at).IsError)
+                if (!file.get_Path(out at).IsError)
                 {
                     string path = TextOf(at);
                     if (path is { Length: > 0 })

@@ -63,7 +63,7 @@ internal static class ProjectFileRecycleBridge
             if (root.ValueKind == System.Text.Json.JsonValueKind.String)
             {
                 // A bare string is one path, the shape the tab strip quotes.
-                return PathsOf(root.GetString());
+                return [root.GetString()];
             }
             if (root.ValueKind != System.Text.Json.JsonValueKind.Object || !root.TryGetProperty("paths", out System.Text.Json.JsonElement list) || list.ValueKind != System.Text.Json.JsonValueKind.Array)
             {
