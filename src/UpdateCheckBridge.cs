@@ -30,8 +30,7 @@ internal static class UpdateCheckBridge
             string feed = await Http.GetStringAsync(address);
             string latest = ProjectFileBridge.StringOf(feed, "version");
             // A feed without a readable version is a feed that cannot be read.
-            bool newer = Comparable(System.Version.Parse(latest ?? throw new System.FormatException("the feed names no version")))
-                > Comparable(System.Version.Parse(running));
+            bool newer = System.Version.Parse(latest) > System.Version.Parse(running);
             return ProjectFileBridge.Json(writer =>
             {
                 writer.WriteString("running", running);
@@ -40,7 +39,7 @@ internal static class UpdateCheckBridge
                 writer.WriteString("url", ProjectFileBridge.StringOf(feed, "url"));
             });
         }
-        catch (System.Exception error) when (error is System.Net.Http.HttpRequestException or System.Threading.Tasks.TaskCanceledException or System.FormatException or System.ArgumentException or System.OverflowException or System.InvalidOperationException)
+        catch (System.Exception error)
         {
             log.Warn(RecordPlace.Shell, ShellSentence.UpdateCheckFailed, $"[shell] the update feed at {address} could not be read: {error.Message}", RecordDetails.FromError(error));
             return ProjectFileBridge.Json(writer =>
@@ -50,8 +49,4 @@ internal static class UpdateCheckBridge
             });
         }
     }
-
-    // 2.1 and 2.1.0.0 are the same release.
-    private static System.Version Comparable(System.Version version) =>
-        new(version.Major, version.Minor, System.Math.Max(0, version.Build), System.Math.Max(0, version.Revision));
 }

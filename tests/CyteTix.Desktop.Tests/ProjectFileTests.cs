@@ -9,7 +9,7 @@ public class ProjectFileTests
     [InlineData("[\"handler\"]", null)]
     [InlineData("{\"handler\":", null)]
     [InlineData(null, null)]
-    public void StringOfReadsOnlyATopLevelString(string json, string expected)
+    public void StringOfReadsOnlyATopLevelString(string? json, string? expected)
     {
         Assert.Equal(expected, ProjectFileBridge.StringOf(json, "handler"));
     }
@@ -21,7 +21,7 @@ public class ProjectFileTests
     [InlineData("42", null)]
     [InlineData("abc", null)]
     [InlineData("", null)]
-    public void TicketOfTakesABareStringOrATicketMember(string payload, string expected)
+    public void TicketOfTakesABareStringOrATicketMember(string payload, string? expected)
     {
         Assert.Equal(expected, ProjectFileBridge.TicketOf(payload));
     }

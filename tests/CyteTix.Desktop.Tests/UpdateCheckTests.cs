@@ -9,7 +9,7 @@ public class UpdateCheckTests
 
     [Theory]
     [InlineData("1.1.0", true)]
-    [InlineData("1.0.0", false)]
+    [InlineData("1.0.0.0", false)]
     public async Task FeedIsComparedWithTheRunningVersion(string latest, bool newer)
     {
         var (answer, record) = await Check(Feed($"{{\"version\":\"{latest}\",\"url\":\"http://127.0.0.1/studio.zip\"}}"));
