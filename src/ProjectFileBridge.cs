@@ -87,15 +87,17 @@ internal static class ProjectFileBridge
         try
         {
             using System.Text.Json.JsonDocument doc = System.Text.Json.JsonDocument.Parse(payload);
-            if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.String)
+            System.Text.Json.JsonElement ticket = doc.RootElement;
+            // An object gives its ticket member; the bare string is the ticket itself.
+            if (ticket.ValueKind == System.Text.Json.JsonValueKind.Object && !ticket.TryGetProperty("ticket", out ticket))
             {
-                return doc.RootElement.GetString();
+                return null;
             }
+            return ticket.ValueKind == System.Text.Json.JsonValueKind.String ? ticket.GetString() : null;
         }
         catch (System.Text.Json.JsonException)
         {
             return null;
         }
-        return StringOf(payload, "ticket");
     }
 }
