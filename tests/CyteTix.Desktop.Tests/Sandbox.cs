@@ -10,8 +10,10 @@ internal static class Sandbox
     [ModuleInitializer]
     internal static void Enter()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-        Environment.SetEnvironmentVariable("XDG_STATE_HOME", Path.Combine(Root, "state"));
+        // The folders must exist: for a missing one the runtime answers an empty path, and the
+        // program falls back to the user's own folders under HOME.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
+        Environment.SetEnvironmentVariable("XDG_STATE_HOME", Directory.CreateDirectory(Path.Combine(Root, "state")).FullName);
     }
 
     public static string Folder()
