@@ -104,9 +104,11 @@ internal sealed class BackendProcess
                 RedirectStandardInput = true,
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                // The engine's messages read as the developer typed them, so accented letters, the
-                // tick and the delta and the right single quote must survive the crossing.
-                StandardOutputEncoding = Encoding.UTF8
+                // The engine's messages, on both streams, read as the developer typed them, so
+                // accented letters, the tick and the delta and the right single quote must survive
+                // the crossing.
+                StandardOutputEncoding = Encoding.UTF8,
+                StandardErrorEncoding = Encoding.UTF8
             };
             start.ArgumentList.Add(entry);
             // After the entry script, what the command line left for the engine.
