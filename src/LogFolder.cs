@@ -68,7 +68,7 @@ internal static class LogFolder
 
     // Only files named like a sitting's are considered. A failed listing deletes nothing; a failed delete
     // costs only that file.
-    public static IReadOnlyList<string> Sweep(string folder, string protect, int keep = 10, long cap = 40L * 1024 * 1024, DateTime? nowUtc = null)
+    public static IReadOnlyList<string> Sweep(string folder, string protect, int keep = SittingsKept, long cap = TreeCap, DateTime? nowUtc = null)
     {
         var now = nowUtc ?? DateTime.UtcNow;
         var sittings = new List<Sitting>();
@@ -161,14 +161,14 @@ internal sealed partial class SittingFile(string folder, string baseName, long c
 
     public void Append(string text)
     {
-        var text_bytes = Utf8.GetByteCount(text);
+        var textBytes = Utf8.GetByteCount(text);
         while (true)
         {
             var info = new FileInfo(Path);
             var current = info.Exists ? info.Length : 0L;
             // An empty or missing file always takes the record. A record larger than the cap still
             // lands in a file of its own, instead of skipping ahead forever.
-            if (current == 0 || current + text_bytes <= cap) break;
+            if (current == 0 || current + textBytes <= cap) break;
             // Once the last file is full, every later record throws and ProductLog marks itself
             // failing.
             if (index >= lastIndex)
