@@ -86,9 +86,9 @@ internal sealed class BackendProcess
                     {
                         With =
                         [
-                            ("folder", (RecordValue)Path.Combine(baseDirectory, "backend")),
-                            ("node", (RecordValue)File.Exists(node)),
-                            ("entry", (RecordValue)File.Exists(entry))
+                            ("folder", Path.Combine(baseDirectory, "backend")),
+                            ("node", File.Exists(node)),
+                            ("entry", File.Exists(entry))
                         ]
                     });
                 return null;
@@ -186,7 +186,7 @@ internal sealed class BackendProcess
             }
 
             backend.Port = port.Value;
-            log.Note(RecordPlace.Service, ShellSentence.ServiceReady, $"[shell] backend listening on 127.0.0.1:{port}", new RecordDetails { With = [("port", (RecordValue)port.Value)] });
+            log.Note(RecordPlace.Service, ShellSentence.ServiceReady, $"[shell] backend listening on 127.0.0.1:{port}", new RecordDetails { With = [("port", port.Value)] });
             // Comes after the log line, so an exit during the start is caught through
             // exitedWhileStarting rather than lost.
             backend.MarkRunning();

@@ -14,7 +14,7 @@ internal static class LoadDialog
             }
             // Written in hex, so a code of 255 reads 0xFF.
             string reason = $"The Open dialog failed with code 0x{code:X}";
-            log.Warn(RecordPlace.Shell, ShellSentence.OpenDialogFailed, "[shell] " + reason, new RecordDetails { With = [("code", (RecordValue)(int)code)] });
+            log.Warn(RecordPlace.Shell, ShellSentence.OpenDialogFailed, "[shell] " + reason, new RecordDetails { With = [("code", (int)code)] });
             return new DialogAnswer(null, reason);
         }
         // One spelling per project: the 8.3 or drive-cased entry Explorer can

@@ -66,7 +66,7 @@ internal static class MinimumWindowHeight
             hold ??= Hold;
             if (!SetWindowSubclass(window, hold, 1, 0))
             {
-                log.Warn(RecordPlace.Shell, ShellSentence.MinimumHeightUnavailable, "[shell] the studio window could not be held to its minimum height.", new RecordDetails { With = [("minimum", (RecordValue)Minimum)] });
+                log.Warn(RecordPlace.Shell, ShellSentence.MinimumHeightUnavailable, "[shell] the studio window could not be held to its minimum height.", new RecordDetails { With = [("minimum", Minimum)] });
             }
         }
         catch (Exception error)

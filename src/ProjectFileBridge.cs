@@ -36,7 +36,7 @@ internal static class ProjectFileBridge
             return default;
         }
         string reason = $"The folder dialog failed with code 0x{code:X8}";
-        log.Warn(RecordPlace.Shell, ShellSentence.FolderDialogFailed, "[shell] " + reason, new RecordDetails { With = [("code", (RecordValue)code)] });
+        log.Warn(RecordPlace.Shell, ShellSentence.FolderDialogFailed, "[shell] " + reason, new RecordDetails { With = [("code", code)] });
         return new DialogAnswer(null, reason);
     }
 

@@ -39,7 +39,7 @@ internal static class ProjectFileDropBridge
                     RecordPlace.Shell,
                     ShellSentence.DropUnavailable,
                     $"[shell] files dropped on the window cannot be opened: the WebView could not be reached through {adapter.GetType().FullName}.",
-                    new RecordDetails { With = [("adapter", (RecordValue)adapter.GetType().FullName)] });
+                    new RecordDetails { With = [("adapter", adapter.GetType().FullName)] });
                 return;
             }
             handler = new WebView2.Utilities.CoreWebView2WebMessageReceivedEventHandler((_, args) => OnMessage(args, log));
@@ -51,7 +51,7 @@ internal static class ProjectFileDropBridge
                     RecordPlace.Shell,
                     ShellSentence.DropUnavailable,
                     $"[shell] files dropped on the window cannot be opened: the WebView answered 0x{hr.Value:X8}.",
-                    new RecordDetails { With = [("hresult", (RecordValue)$"0x{hr.Value:X8}")] });
+                    new RecordDetails { With = [("hresult", $"0x{hr.Value:X8}")] });
                 return;
             }
             // Set only once the event is really subscribed.

@@ -31,7 +31,7 @@ internal static class WebViewFocus
                     RecordPlace.Shell,
                     ShellSentence.FocusUnavailable,
                     $"[shell] the keyboard focus cannot be moved into the page: no controller could be reached through {adapter.GetType().FullName}.",
-                    new RecordDetails { With = [("adapter", (RecordValue)adapter.GetType().FullName)] });
+                    new RecordDetails { With = [("adapter", adapter.GetType().FullName)] });
             }
         }
         else

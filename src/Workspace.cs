@@ -50,7 +50,7 @@ internal static class Workspace
             // Written even when CopyTree skipped a locked file, so that file is not retried until
             // the version changes.
             System.IO.File.WriteAllText(marker, version);
-            log.Note(RecordPlace.Shell, ShellSentence.WorkspaceRefreshed, $"[shell] workspace ready at {folder}", new RecordDetails { With = [("version", (RecordValue)version), ("folder", (RecordValue)folder)] });
+            log.Note(RecordPlace.Shell, ShellSentence.WorkspaceRefreshed, $"[shell] workspace ready at {folder}", new RecordDetails { With = [("version", version), ("folder", folder)] });
             return folder;
         }
         catch (Exception error)
