@@ -77,9 +77,8 @@ internal static class ProjectFileDropBridge
     {
         try
         {
-            DirectN.PWSTR message = default;
             // Only string messages carry a handler name; any other message is ignored.
-            if (args.TryGetWebMessageAsString(out message).IsError)
+            if (args.TryGetWebMessageAsString(out DirectN.PWSTR message).IsError)
             {
                 return;
             }
@@ -97,15 +96,13 @@ internal static class ProjectFileDropBridge
             System.Collections.Generic.List<string> paths = new();
             for (uint index = 0u; index < count && index < Most; index++)
             {
-                DirectN.IUnknown value = default;
                 // Additional objects that are not files are skipped, as are files with an empty
                 // path.
-                if (objects.GetValueAtIndex(index, out value).IsError || value is not WebView2.ICoreWebView2File file)
+                if (objects.GetValueAtIndex(index, out DirectN.IUnknown value).IsError || value is not WebView2.ICoreWebView2File file)
                 {
                     continue;
                 }
-                DirectN.PWSTR at = default;
-                if (!file.get_Path(out at).IsError)
+                if (!file.get_Path(out DirectN.PWSTR at).IsError)
                 {
                     string path = TextOf(at);
                     if (path is { Length: > 0 })
