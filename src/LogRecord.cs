@@ -168,7 +168,8 @@ internal static class LogRecord
             if (!KeyShape.IsMatch(key) || value.Text is null) continue;
             // The value is scrubbed together with its key so that a key such as token hides it:
             // token=abc gives (hidden). Only the part after the first '=' is kept.
-            var rendered = Cut(OneLine(ScrubText(key + "=" + value.Text))[(OneLine(ScrubText(key + "=" + value.Text)).IndexOf('=') + 1)..], LineLength);
+            var scrubbed = OneLine(ScrubText(key + "=" + value.Text));
+            var rendered = Cut(scrubbed[(scrubbed.IndexOf('=') + 1)..], LineLength);
             if (rendered.Length == 0 || NeedsQuotes.IsMatch(rendered)) rendered = Quote(rendered);
             fields.Add(key + "=" + rendered);
         }
