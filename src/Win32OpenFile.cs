@@ -10,7 +10,7 @@ internal static class Win32OpenFile
     /// <summary>
     /// In UTF-16 units, the longest path Win32 accepts; 65536 bytes once allocated.
     /// </summary>
-    private const int PathCapacity = 32768;
+    internal const int PathCapacity = 32768;
 
     [System.Runtime.InteropServices.DllImport("comdlg32.dll", EntryPoint = "GetOpenFileNameW")]
     private static extern bool GetOpenFileName(ref OpenFileName ofn);

@@ -163,8 +163,7 @@ internal static class WindowsMemory
         try
         {
             Marshal.Copy(bytes, 0, pidl, bytes.Length);
-            // 32768 chars, the longest path Windows allows.
-            var path = new char[32768];   // room for the longest path Windows allows
+            var path = new char[Win32OpenFile.PathCapacity];   // room for the longest path Windows allows
             if (!SHGetPathFromIDListEx(pidl, path, (uint)path.Length, 0)) return null;
 
             var end = Array.IndexOf(path, '\0');
